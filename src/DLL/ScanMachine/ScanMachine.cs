@@ -216,6 +216,15 @@ namespace Cyravo.ScannerComp.ScanMachine
             m_Parent.Trace("====> ScMch SetScanSpeed = "+speed);
             m_ErrCode = -1;
 
+            if (!m_HaveStatusEvent)
+            {
+                // abonnement MachineStatus
+                m_Parent.Trace("<****> ScMch : Abonnement MachineStatus");
+                HostMachAdapt.StatusChangedEvent += new MachineStatusChangedDelegate(HostMachAdapt_StatusChangedEvent);
+                m_MachineStatus = MachineStatus;
+                m_HaveStatusEvent = true;
+            }
+
             ArrayList tobeApply = new ArrayList();
             LastScanSpeed = Math.Min(speed, ScanSpeedMax);
             m_LeatherScanParameters = LeatherScanParameters;
