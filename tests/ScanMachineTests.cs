@@ -348,6 +348,25 @@ namespace ScanMachineTests
             Assert.Equal(LightState.Off, m_Machine.Lights[KnownEntity.LeatherScan_Start_Button_1]);
         }
 
+        [Fact]
+        public void StartButtonsReachTheParentUntilClose()
+        {
+            Open("PLF-DZ");
+            m_Machine.PressStartButton(KnownEntity.LeatherScan_Start_Button_1, true);
+            Assert.True(m_Parent.WaitFor("ButtonState ZONE1 True"));
+            m_Machine.PressStartButton(KnownEntity.LeatherScan_Start_Button_1, false);
+            Assert.True(m_Parent.WaitFor("ButtonState ZONE1 False"));
+            m_Machine.PressStartButton(KnownEntity.LeatherScan_Start_Button_2, true);
+            Assert.True(m_Parent.WaitFor("ButtonState ZONE2 True"));
+            m_Machine.PressStartButton(KnownEntity.LeatherScan_Start_Button_2, false);
+            Assert.True(m_Parent.WaitFor("ButtonState ZONE2 False"));
+
+            m_Scanner.Close();
+            m_Machine.PressStartButton(KnownEntity.LeatherScan_Start_Button_1, true);
+            Thread.Sleep(300);
+            Assert.Equal(1, m_Parent.Count("ButtonState ZONE1 True"));
+        }
+
         [Theory]
         [InlineData(MachineState.MachineError)]
         [InlineData(MachineState.InError)]

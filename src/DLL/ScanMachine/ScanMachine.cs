@@ -146,6 +146,17 @@ namespace Cyravo.ScannerComp.ScanMachine
 
             m_MachineStatus = MachineStatus;
 
+            if (IsPLF)
+            {
+                // boutons de départ des zones
+                m_ButtonZone1 = Machine.Get(KnownEntity.LeatherScan_Start_Button_1) as MInput;
+                m_ButtonZone2 = Machine.Get(KnownEntity.LeatherScan_Start_Button_2) as MInput;
+                m_ButtonZone1.StateChangedEvent += new StateChangedDelegate(buttonZone1_StateChangedEvent);
+                m_ButtonZone2.StateChangedEvent += new StateChangedDelegate(buttonZone2_StateChangedEvent);
+                m_Updater = new Updater(Machine);
+                m_Updater.StartUpdate();
+            }
+
             Thread thrMachine = new Thread(MachineConnexion);
             thrMachine.IsBackground = true;
             thrMachine.Start();
