@@ -211,7 +211,7 @@ namespace ScanMachineTests
             Assert.Equal(0, m_Machine.LightIntensity);
             Assert.True(m_Machine.Parked);
             Assert.Equal(1, m_Parent.Count("UnlockBeam"));
-            Assert.True(TestParent.WaitUntil(() => !m_Machine.VacuumErrors[1]));
+            Assert.True(TestParent.WaitUntil(() => m_Machine.VacuumErrors.TryGetValue(1, out bool on) && !on));
             Assert.Equal(1, m_Parent.Count("SetScanState Terminated"));
             Assert.Equal(-1, m_Scanner.ErrCode);
         }
@@ -397,12 +397,16 @@ namespace ScanMachineTests
             FieldInfo tag = typeof(TagManager).GetField("m_iTag", BindingFlags.NonPublic | BindingFlags.Static);
             int first = TagManager.GetNextTag();
             Assert.Equal(first + 1, TagManager.GetNextTag());
+            int reserved = TagManager.GetNextTag(3);
+            Assert.Equal(reserved + 3, TagManager.GetNextTag());
 
             tag.SetValue(null, int.MaxValue - 1);
             Assert.Equal(int.MaxValue - 1, TagManager.GetNextTag());
             Assert.Equal(1, TagManager.GetNextTag());
 
             tag.SetValue(null, int.MaxValue - 5);
+            Assert.Equal(1, TagManager.GetNextTag(5));
+            tag.SetValue(null, int.MaxValue - 2);
             Assert.Equal(1, TagManager.GetNextTag(5));
         }
     }

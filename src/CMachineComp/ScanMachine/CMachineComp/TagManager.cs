@@ -24,11 +24,12 @@ namespace Cyravo.ScannerComp.ScanMachine
         /// <returns>tag</returns>
         public static int GetNextTag(int p_iToReserve)
         {
-            if ((m_iTag + p_iToReserve) == int.MaxValue)
+            if (m_iTag >= int.MaxValue - p_iToReserve)
             {
                 m_iTag = 1;
             }
-            return (m_iTag++);
+            m_iTag += p_iToReserve;
+            return (m_iTag - p_iToReserve);
         }
     }
 }
