@@ -1464,7 +1464,7 @@ namespace Cyravo.ScannerComp.ScanMachine
                 double endY = m_ScanStartY + m_ScanBandWidth / 2 - m_LogicalScanOffsetY;
                 double lastEndX = (startX + endX) / 2;
                 double lastEndY = startY;
-                bool error_dz1 = IsPLF && m_NbScanBands == 1; // s'il n'y a qu'une seule bande, c'est forcement la bande de l'autre coté
+                bool singleBandOnPLF = IsPLF && m_NbScanBands == 1; // s'il n'y a qu'une seule bande, c'est forcement la bande de l'autre coté
                 for (int band = 0; band < m_NbScanBands; band++)  // pour chacune des bandes à scanner
                 {
                     if (m_MachineStatus.InError)
@@ -1504,31 +1504,31 @@ namespace Cyravo.ScannerComp.ScanMachine
                     }
                     m_Parent.Trace("<====> ScMch :Band " + band);
                     m_ScanBandOk = false;
-                    bool anError;
+                    bool bandScanned;
                     if (ScanMode == EScanMode.Reverse)
                     {
                         if (band % 2 != 0)
                         {
-                            anError = ScanBand(m_Table, startX, startY, endX, endY, false, restart);
+                            bandScanned = ScanBand(m_Table, startX, startY, endX, endY, false, restart);
                         }
                         else
                         {
-                            anError = ScanBand(m_Table, endX, endY, startX, startY, true, restart);
+                            bandScanned = ScanBand(m_Table, endX, endY, startX, startY, true, restart);
                         }
                     }
                     else
                     {
                         if (band % 2 == 0)
                         {
-                            anError = ScanBand(m_Table, startX, startY, endX, endY, false, restart);
+                            bandScanned = ScanBand(m_Table, startX, startY, endX, endY, false, restart);
                         }
                         else
                         {
-                            anError = ScanBand(m_Table, endX, endY, startX, startY, true, restart);
+                            bandScanned = ScanBand(m_Table, endX, endY, startX, startY, true, restart);
                         }
                     }
                   
-                    if (anError)
+                    if (bandScanned)
                     {
                         m_Parent.Trace("<<<ScannerArea>>> ScMch : CMachine band Ok");                        
                         startY += m_ScanBandWidth; 
@@ -1540,7 +1540,7 @@ namespace Cyravo.ScannerComp.ScanMachine
                             if (m_ScanAborted)
                             {
                                 m_Parent.Trace("<!!!!!!!!!!> ScMch : ScanneArea  Aborted by supervisor");
-                                LeaveScanneArea(true, false, true, error_dz1, lastEndX, lastEndY);
+                                LeaveScanneArea(true, false, true, singleBandOnPLF, lastEndX, lastEndY);
                                 m_Parent.Trace("<==== ScMch ScanneArea <<Error>>");
                                 return;
                             }
@@ -1554,7 +1554,7 @@ namespace Cyravo.ScannerComp.ScanMachine
                             m_Parent.Trace("<#####Error> ScMch : " + m_ErrCode + ": " + m_ErrMess);
                             m_Parent.Trace("<!!!!!!!!!!> ScMch : ScannerArea terminated, Basler band not receive in time, ");
                             m_Parent.ActionAbort((int)EScanAction.ACTION_FATAL);
-                            LeaveScanneArea(true, true, true, error_dz1, lastEndX, lastEndY);
+                            LeaveScanneArea(true, true, true, singleBandOnPLF, lastEndX, lastEndY);
                             m_Parent.Trace("<==== ScMch ScanneArea <<Error>>");
                             return;
                         }
@@ -1588,7 +1588,7 @@ namespace Cyravo.ScannerComp.ScanMachine
                         else
                         {
                             // erreur récupérable, mais on peut resuivre la bande suivante                            
-                            anError = m_Parent.ActionAbort(band);
+                            bandScanned = m_Parent.ActionAbort(band);
                             if (band == 0)
                             {
                                 m_Parent.Trace("<!!!!!!!!!!> ScMch : ScannerArea terminated, in CMachine Error on first band");
@@ -1607,7 +1607,7 @@ namespace Cyravo.ScannerComp.ScanMachine
                 }
 
                 // fin des bandes
-                LeaveScanneArea(false, false, true, error_dz1, lastEndX, lastEndY);
+                LeaveScanneArea(false, false, true, singleBandOnPLF, lastEndX, lastEndY);
             }
             catch (Exception e)
             {
