@@ -94,7 +94,7 @@ namespace Cyravo.ScannerComp.ScanMachine
         {
             get
             {               
-                return LeatherScanParameters["Speed"].GetValueAsDouble("m/min"); ;
+                return LeatherScanParameters["Speed"].GetValueAsDouble("m/min");
             }
         }
 
@@ -481,7 +481,7 @@ namespace Cyravo.ScannerComp.ScanMachine
             }
         }
 
-        Cyravo.Pilot.Models.Machine.Parameters.MParameterCollection LeatherScanParameters
+        MParameterCollection LeatherScanParameters
         {
             get
             {
@@ -555,7 +555,7 @@ namespace Cyravo.ScannerComp.ScanMachine
             }
         }
 
-        ScanMachine.EScanState ScanMachineState
+        EScanState ScanMachineState
         {
             get
             {
@@ -1148,7 +1148,7 @@ namespace Cyravo.ScannerComp.ScanMachine
                     sendError = true;
                     break;
             }
-            if (!m_BatchRealized && m_MarkerToWait != null && newStatus.Marker != null && newStatus.Marker != null &&
+            if (!m_BatchRealized && m_MarkerToWait != null && newStatus.Marker != null &&
                  m_MarkerToWait.IsEqualTo(newStatus.Marker))
             {
                 m_Parent.Trace("<*****> ScMch : StatusMachine Marker = " + newStatus.Marker.ToString());
@@ -1263,7 +1263,7 @@ namespace Cyravo.ScannerComp.ScanMachine
                 }
             }
             m_ErrCode = 20;
-            m_ErrMess = m_translater.GetString("Machine error"); ;
+            m_ErrMess = m_translater.GetString("Machine error");
             m_Parent.Trace("<#####Error> ScMch : " + m_ErrCode + ": " + m_ErrMess);
             m_Parent.Trace("<==== ScMch WaitEndOfBatch <<Error>>");
             return false;
@@ -1385,7 +1385,7 @@ namespace Cyravo.ScannerComp.ScanMachine
             {
                 // désabonnement MachineStatus
                 m_Parent.Trace("<****> ScMch : Désabonnement MachineStatus");
-                HostMachAdapt.StatusChangedEvent -= new Cyravo.Pilot.Models.Machine.MachineStatusChangedDelegate(HostMachAdapt_StatusChangedEvent);
+                HostMachAdapt.StatusChangedEvent -= new MachineStatusChangedDelegate(HostMachAdapt_StatusChangedEvent);
                 m_HaveStatusEvent = false;
             }
 
@@ -1588,7 +1588,7 @@ namespace Cyravo.ScannerComp.ScanMachine
                         else
                         {
                             // erreur récupérable, mais on peut resuivre la bande suivante                            
-                            bandScanned = m_Parent.ActionAbort(band);
+                            m_Parent.ActionAbort(band);
                             if (band == 0)
                             {
                                 m_Parent.Trace("<!!!!!!!!!!> ScMch : ScannerArea terminated, in CMachine Error on first band");
